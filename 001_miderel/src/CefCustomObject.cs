@@ -313,8 +313,8 @@ namespace miderel
         {
             string basePath = baseDir ?? "";
             string combined = basePath + relative;
-            string root = System.IO.Path.GetFullPath(basePath.Length == 0 ? "\\" : basePath).TrimEnd('\\', '/') + "\\";
-            string full = System.IO.Path.GetFullPath(combined).TrimEnd('\\', '/') + "\\";
+            string root = System.IO.Path.GetFullPath(basePath.Length == 0 ? "\\" : basePath).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
+            string full = System.IO.Path.GetFullPath(combined).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException("Path is outside of the expected folder: " + relative);

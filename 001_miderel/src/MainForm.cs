@@ -519,7 +519,7 @@ namespace miderel
         internal void HideNavBall()
         {
             Invoke((MethodInvoker)delegate {
-                if (nav != null && nav.Created)
+                if (ni != null && ni.Created)
                 {
                     ni.Hide();
                     ni.Close();

@@ -23,7 +23,7 @@ namespace miderel
         {
             string dir = $"{MainForm.workDirectory}\\html\\img\\thumb_cache";
             string path = $"{dir}\\{thumb_id}.png";
-            string root = System.IO.Path.GetFullPath(dir).TrimEnd('\\', '/') + "\\";
+            string root = System.IO.Path.GetFullPath(dir).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             if (!System.IO.Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException("Path is outside of the expected folder: " + thumb_id);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using CefSharp;
 using CefSharp.WinForms;
+using miderel;
 
 namespace cydaro
 {

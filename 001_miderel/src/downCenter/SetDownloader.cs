@@ -249,6 +249,12 @@ namespace miderel.downCenter
 
             lock (_taskLock)
             {
+                // 记录已完成的任务，供断点续传时跳过
+                string pathStorage = string.Format("{0}{1}", _storagePath, _downloaderId);
+                DownloadStorage storage = File.Exists(pathStorage) ? JsonConvert.DeserializeObject<DownloadStorage>(File.ReadAllText(pathStorage)) : new DownloadStorage();
+                storage.DownloadedFiles.Add(task.GetDownloadParam().TaskId);
+                File.WriteAllText(pathStorage, JsonConvert.SerializeObject(storage));
+
                 if (_taskQueue.Count() > 0)
                 {
                     // The finished task's full size is added to the base, and the per-file speed
@@ -379,7 +385,7 @@ namespace miderel.downCenter
                 }
 
                 string pathThumb = string.Format("{0}{1}\\{2}\\thumb", _storagePath, metaType, metaId);
-                string fullStorage = Path.GetFullPath(_storagePath).TrimEnd('\\', '/') + "\\";
+                string fullStorage = Path.GetFullPath(_storagePath).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 // Both paths are checked against the full resource root so that ids or types
                 // containing ".." cannot read or write outside it.
                 if (!Path.GetFullPath(pathBsr).StartsWith(fullStorage, StringComparison.OrdinalIgnoreCase)

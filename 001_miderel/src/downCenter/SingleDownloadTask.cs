@@ -254,7 +254,7 @@ namespace miderel.downCenter
         {
             // The trailing separator stops a sibling folder such as "resc2" from matching the base
             // "resc". The original path is returned unchanged; only the resolved form is checked.
-            string fullBase = Path.GetFullPath(baseDirectory).TrimEnd('\\', '/') + "\\";
+            string fullBase = Path.GetFullPath(baseDirectory).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(path);
             if (!fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase))
             {
