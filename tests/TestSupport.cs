@@ -134,3 +134,53 @@ namespace miderel.Tests
         }
     }
 }
+
+namespace miderel.Tests
+{
+    public static class Processes
+    {
+        /// <summary>Waits for processes whose command line holds every given word, and ends them.</summary>
+        public static bool Started(params string[] words)
+        {
+            int[] found = new int[0];
+            Client.WaitFor(() => (found = Matching(words)).Length > 0, 5);
+            foreach (int pid in found)
+            {
+                try { System.Diagnostics.Process.GetProcessById(pid).Kill(); } catch (Exception) { }
+            }
+            return found.Length > 0;
+        }
+
+        private static int[] Matching(string[] words)
+        {
+            return Directory.GetDirectories("/proc")
+                .Select(d => Path.GetFileName(d))
+                .Where(n => n.All(char.IsDigit))
+                .Where(n =>
+                {
+                    try { string cmd = System.IO.File.ReadAllText($"/proc/{n}/cmdline").Replace('\0', ' '); return words.All(cmd.Contains); }
+                    catch (Exception) { return false; }
+                })
+                .Select(int.Parse).ToArray();
+        }
+
+        /// <summary>Runs the action while closing each message box it shows; returns how many it closed.</summary>
+        public static int ClosingMessageBoxes(Action action)
+        {
+            int closed = 0;
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (sender, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToArray())
+                {
+                    form.Close();
+                    closed++;
+                }
+            };
+            timer.Start();
+            action();
+            timer.Dispose();
+            return closed;
+        }
+    }
+}

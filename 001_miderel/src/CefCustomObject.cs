@@ -395,6 +395,7 @@ namespace miderel
         public bool SaveResourceDetail(string meta_id, string meta_type, object detail)
         {
             string path = PathUnder($"{MainForm.workDirectory}\\html\\resc", $"\\{meta_type}\\{meta_id}.bsr");
+            System.IO.Directory.CreateDirectory($"{MainForm.workDirectory}\\html\\resc\\{meta_type}");
             string json = Newtonsoft.Json.JsonConvert.SerializeObject(detail);
             System.IO.File.WriteAllText(path, json);
             return true;

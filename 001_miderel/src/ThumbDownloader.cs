@@ -35,6 +35,7 @@ namespace miderel
         {
             if (!Exists(this.thumb_id))
             {
+                System.IO.Directory.CreateDirectory($"{MainForm.workDirectory}\\html\\img\\thumb_cache");
                 this.webClient.DownloadFileAsync(new Uri(this.url), PathOfThumb(this.thumb_id));
             }
         }

@@ -4,11 +4,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Ionic.Zip;
 
 static class Program
 {
@@ -30,7 +30,7 @@ static class Program
 
     static void Update(string url, bool isZip)
     {
-        string directory = AppDomain.CurrentDomain.BaseDirectory;
+        string directory = Path.GetDirectoryName(Path.GetFullPath(typeof(Program).Assembly.Location));
         string file = Path.Combine(directory, Path.GetFileName(new Uri(url).LocalPath));
         using (WebClient client = new WebClient())
         {
@@ -41,9 +41,14 @@ static class Program
             Process.Start(file);
             return;
         }
-        using (ZipFile zip = ZipFile.Read(file))
+        using (ZipArchive zip = ZipFile.OpenRead(file))
         {
-            zip.ExtractAll(directory, ExtractExistingFileAction.OverwriteSilently);
+            foreach (ZipArchiveEntry entry in zip.Entries.Where(e => e.Name.Length > 0))
+            {
+                string target = Path.Combine(directory, entry.FullName);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                entry.ExtractToFile(target, true);
+            }
         }
     }
 }
