@@ -26,6 +26,8 @@ namespace MyShadowForm
                 BackColor = Color.Black,
                 Opacity = 0.3,
             };
+            // The Skin's window is made before the form's, so that it lies behind it.
+            IntPtr skinHandle = Skin.Handle;
         }
 
         /// <summary>
@@ -56,19 +58,18 @@ namespace MyShadowForm
             FollowSkin();
         }
 
-        protected override void OnVisibleChanged(EventArgs e)
+        protected override void SetVisibleCore(bool value)
         {
-            base.OnVisibleChanged(e);
-            if (Visible && !Skin.Visible)
+            if (value)
             {
                 FollowSkin();
                 Skin.Show();
-                Owner = Skin;
             }
-            else if (!Visible)
+            else
             {
                 Skin.Hide();
             }
+            base.SetVisibleCore(value);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
