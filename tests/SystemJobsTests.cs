@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using Ionic.Zip;
 using Xunit;
@@ -44,15 +45,51 @@ namespace miderel.Tests
         }
 
         [Fact]
-        public void WindowMoveAndSystemTimeRunThroughTheWin32StandIns()
+        public void WindowMoveRunsThroughTheUser32StandIn()
         {
             using (Client client = new Client())
             {
-                DateTime before = DateTime.Now;
                 client.Page.EnterMove();
                 client.Page.ExitMove();
+            }
+        }
+
+        [Fact]
+        public void SystemTimeIsTheFirstWin32CallOfAFreshProcess()
+        {
+            if (Environment.GetEnvironmentVariable("MIDEREL_FRESH_PROCESS") == null)
+            {
+                // A stand-in library loaded by an earlier call in this process would hide a missing dllmap: run alone.
+                ProcessStartInfo start = new ProcessStartInfo("mono", "xunit.console.exe miderel.Tests.dll -noshadow -method "
+                    + typeof(SystemJobsTests).FullName + "." + nameof(SystemTimeIsTheFirstWin32CallOfAFreshProcess))
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+                };
+                start.EnvironmentVariables["MIDEREL_FRESH_PROCESS"] = "1";
+                using (Process child = Process.Start(start))
+                {
+                    string output = child.StandardOutput.ReadToEnd();
+                    child.WaitForExit();
+                    Assert.True(child.ExitCode == 0, output);
+                    Assert.Contains("Total: 1, Errors: 0, Failed: 0", output);
+                }
+                return;
+            }
+            using (Client client = new Client())
+            {
                 client.Page.UpdateSystemTime(2001, 2, 3, 4, 5, 6);
-                Assert.True(DateTime.Now >= before);
+            }
+        }
+
+        [Fact]
+        public void DiskFreeSpaceIsReadFromTheDriveOfTheWorkFolder()
+        {
+            using (Client client = new Client())
+            {
+                Assert.True(client.Page.CheckDiskFreeSpace(1));
+                Assert.False(client.Page.CheckDiskFreeSpace(100000));
             }
         }
 

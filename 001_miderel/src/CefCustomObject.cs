@@ -592,7 +592,7 @@ namespace miderel
         public static long GetHardDiskFreeSpace(string str_HardDiskName)
         {
             long freeSpace = 0;
-            str_HardDiskName = str_HardDiskName + ":\\";
+            str_HardDiskName = str_HardDiskName == "/" ? "/" : str_HardDiskName + ":\\";
             foreach (System.IO.DriveInfo drive in System.IO.DriveInfo.GetDrives())
             {
                 if (drive.Name == str_HardDiskName)
