@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Ionic.Zip;
+using miderel.downCenter;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -73,6 +74,12 @@ namespace miderel.Tests
                 Assert.False(System.IO.File.Exists(Client.Dir($"html/resc/video/{b}.zip")));
                 Assert.Contains(client.Scripts(), s => s.StartsWith($"window.{id}.progress(") && s.Contains("\"Progress\":100"));
                 Assert.Single(client.Scripts(), s => s.StartsWith($"window.{id}.success(") && s.Contains("complete"));
+
+                // a set id with an apostrophe and a backslash comes back to the page as it was given
+                string named = "lesson's \\" + id;
+                client.Page.StartDownload("window.named", JsonConvert.SerializeObject(new { SetDownloadId = named, IsForceDownload = "true", DownloadParams = new object[0] }));
+                string script = client.Scripts().Single(s => s.StartsWith("window.named.success(") && s.Contains("complete"));
+                Assert.Equal(named, JsonConvert.DeserializeObject<Result<string>>(Client.Argument(script)).Message);
             }
         }
 
@@ -125,6 +132,22 @@ namespace miderel.Tests
                 Start(client, broken, true, File("k" + broken, "dc/broken.bin"));
                 Assert.True(Client.WaitFor(() => Ended(client, broken, "fail")));
                 Assert.False(Ended(client, broken, "success"));
+
+                // a courseware file that can't be replaced (locked: immutable here) fails the set as it starts
+                string locked = NewId(), path = Client.Dir($"html/resc/courseware/c{locked}.ppt");
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                System.IO.File.WriteAllText(path, "ppt");
+                Action<string> chattr = flag => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("chattr", $"{flag} \"{path}\"") { UseShellExecute = false }).WaitForExit();
+                chattr("+i");
+                try
+                {
+                    Start(client, locked, true, new { TaskId = "c" + locked, FileType = "courseware", FileName = $"c{locked}.ppt", Url = LocalServer.Root + "dc/good.txt" });
+                    Assert.True(Client.WaitFor(() => Ended(client, locked, "fail"), 3));
+                }
+                finally
+                {
+                    chattr("-i");
+                }
             }
         }
 

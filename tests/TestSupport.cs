@@ -28,6 +28,12 @@ namespace miderel.Tests
             Page = (CefCustomObject)Browser.JsObjects["cefCustomObject"];
         }
 
+        /// <summary>The text of the one string literal that a script hands to a page function.</summary>
+        public static string Argument(string script)
+        {
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<string>(script.Substring(script.IndexOf('(') + 1).TrimEnd(')'));
+        }
+
         public static string Dir(string relative)
         {
             return Path.Combine(MainForm.workDirectory, relative);

@@ -235,7 +235,7 @@ namespace miderel
         public string CalculateMD5Hash(string input)
         {
             System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
-            byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(input);
+            byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(input);
             byte[] hash = md5.ComputeHash(inputBytes);
 
             // Convert the byte array to hexadecimal string

@@ -227,6 +227,7 @@ namespace miderel
         {
             Graphics graphics = this.CreateGraphics();
             float dpiX = graphics.DpiX; float dpiY = graphics.DpiY;
+            graphics.Dispose();
             log.InfoFormat("dpiX:{0}, dpiY:{1}", dpiX, dpiY);
             double scaleFactor = (double)dpiX / 96;
             if (scaleFactor < 1.5)
@@ -236,7 +237,7 @@ namespace miderel
 
         internal void NotifyUI(string v)
         {
-            string script = string.Format("window.alert('{0}')", v);
+            string script = string.Format("window.alert({0})", JsonConvert.ToString(v, '\''));
             if (webBrowser != null)
             {
                 webBrowser.EvaluateScriptAsync(script);
@@ -247,7 +248,7 @@ namespace miderel
         {
             string jsonStr = JsonConvert.SerializeObject(param);
             Console.WriteLine(jsonStr);
-            string script = string.Format("window.cefsharp_callback('{0}')", jsonStr);
+            string script = string.Format("window.cefsharp_callback({0})", JsonConvert.ToString(jsonStr, '\''));
             if (webBrowser != null)
             {
                 webBrowser.EvaluateScriptAsync(script);
@@ -258,7 +259,7 @@ namespace miderel
         {
             string jsonStr = JsonConvert.SerializeObject(param);
             Console.WriteLine(jsonStr);
-            string script = string.Format("window.cefsharp_callback_ulf_resc('{0}')", jsonStr);
+            string script = string.Format("window.cefsharp_callback_ulf_resc({0})", JsonConvert.ToString(jsonStr, '\''));
             if (webBrowser != null)
             {
                 webBrowser.EvaluateScriptAsync(script);
@@ -269,7 +270,7 @@ namespace miderel
         {
             string jsonStr = JsonConvert.SerializeObject(param);
             Console.WriteLine(jsonStr);
-            string script = string.Format("window.cefsharp_callback_cloud_resc('{0}')", jsonStr);
+            string script = string.Format("window.cefsharp_callback_cloud_resc({0})", JsonConvert.ToString(jsonStr, '\''));
             if (webBrowser != null)
             {
                 webBrowser.EvaluateScriptAsync(script);
@@ -280,7 +281,7 @@ namespace miderel
         {
             string jsonStr = JsonConvert.SerializeObject(param);
             Console.WriteLine(jsonStr);
-            string script = string.Format("window.cefsharp_callback_courseware_resc('{0}')", jsonStr);
+            string script = string.Format("window.cefsharp_callback_courseware_resc({0})", JsonConvert.ToString(jsonStr, '\''));
             if (webBrowser != null)
             {
                 webBrowser.EvaluateScriptAsync(script);
@@ -291,7 +292,7 @@ namespace miderel
         {
             string jsonStr = JsonConvert.SerializeObject(param);
             Console.WriteLine(jsonStr);
-            string script = string.Format("window.cefsharp_callback_play_resource_stat('{0}')", jsonStr);
+            string script = string.Format("window.cefsharp_callback_play_resource_stat({0})", JsonConvert.ToString(jsonStr, '\''));
             if (webBrowser != null)
             {
                 webBrowser.EvaluateScriptAsync(script);
@@ -708,7 +709,7 @@ namespace miderel
 
         public void BrowserCallbackDonwloadCenter(DownCentBrowserCallBackParams callbackValue)
         {
-            string script = string.Format("{0}.{1}('{2}')", callbackValue.JsSetDownloader, callbackValue.CallbackType, callbackValue.JsonStr);
+            string script = string.Format("{0}.{1}({2})", callbackValue.JsSetDownloader, callbackValue.CallbackType, JsonConvert.ToString(callbackValue.JsonStr, '\''));
             if (webBrowser != null)
             {
                 webBrowser.EvaluateScriptAsync(script);

@@ -397,9 +397,10 @@ namespace miderel.downCenter
 
                 string downloadUrl = (string)json["meta_info"]["thumb"];
 
-                WebClient myWebClient = new WebClient();
-
-                myWebClient.DownloadFile(downloadUrl, pathThumb);
+                using (WebClient myWebClient = new WebClient())
+                {
+                    myWebClient.DownloadFile(downloadUrl, pathThumb);
+                }
             }
             catch (Exception e)
             {

@@ -155,9 +155,8 @@ namespace miderel.downCenter
             }
             catch (Exception e)
             {
-                // Start errors are only logged; the set gets no failure callback and waits on this
-                // task.
                 log.Error("下载异常", e);
+                _setDownloader.DownloadError(this, "-10", "下载异常");
             }
 
         }
@@ -237,8 +236,7 @@ namespace miderel.downCenter
 
         public void VideoDownloadError(String videoId, String errMsg)
         {
-            // Note the order: the error text goes in as the code, and the video id as the message.
-            _setDownloader.DownloadError(this, errMsg ?? "", videoId);
+            _setDownloader.DownloadError(this, "-10", errMsg ?? "");
         }
 
         public void VideoDownloadCompleted()
