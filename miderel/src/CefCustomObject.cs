@@ -697,7 +697,7 @@ namespace miderel
 
         public void Reset()
         {
-            foreach (string file in System.IO.Directory.GetFiles($"{MainForm.workDirectory}\\cache", "*"))
+            foreach (string file in System.IO.Directory.GetFiles(m_cacheDir, "*"))
             {
                 System.IO.File.Delete(System.IO.Path.GetFullPath(file));
             }
@@ -781,7 +781,7 @@ namespace miderel
                 callbackParams.JsonStr = Newtonsoft.Json.JsonConvert.SerializeObject(result);
                 callbackParams.JsSetDownloader = setDownloader;
             }
-            _instanceMainForm.BrowserCallbackDonwloadCenter(callbackParams);
+            _instanceMainForm.BrowserCallbackDownloadCenter(callbackParams);
         }
 
         public void PushStartDownloader(string downloadParam)
@@ -811,7 +811,7 @@ namespace miderel
                 callbackParams.JsonStr = Newtonsoft.Json.JsonConvert.SerializeObject(result);
                 callbackParams.JsSetDownloader = setDownloader;
             }
-            _instanceMainForm.BrowserCallbackDonwloadCenter(callbackParams);
+            _instanceMainForm.BrowserCallbackDownloadCenter(callbackParams);
         }
 
         public void CancelSetDownload(string downloaderId)
@@ -826,7 +826,7 @@ namespace miderel
 
         public void OpenUrlByDefaultBrowser(string url)
         {
-            _instanceMainForm.StartBroswerUrl(url);
+            _instanceMainForm.StartBrowserUrl(url);
         }
 
         public void UpdateSystemTime(int y, int m, int d, int H, int M, int S)

@@ -216,7 +216,7 @@ namespace miderel
 
         internal void ShowMainWindowTimer()
         {
-            string script = string.Format("window.show_countdown();");
+            string script = "window.show_countdown();";
             if (webBrowser != null)
             {
                 webBrowser.EvaluateScriptAsync(script);
@@ -543,7 +543,7 @@ namespace miderel
         internal void ChangeClassState()
         {
             Invoke((MethodInvoker)delegate {
-                string script = string.Format("window.cefsharp_exitclass()");
+                string script = "window.cefsharp_exitclass()";
                 if (webBrowser != null)
                 {
                     webBrowser.EvaluateScriptAsync(script);
@@ -553,13 +553,12 @@ namespace miderel
 
         private void ChangeSizeImpl(int w, int h)
         {
-            double factor = 1.25;
-            factor = getScaleFactor();
-            if (Size.Width == (int)((double)w * factor))
+            double factor = getScaleFactor();
+            if (Size.Width == (int)(w * factor))
             {
                 return;
             }
-            Size = new Size((int)((double)w * factor), (int)((double)h * factor));
+            Size = new Size((int)(w * factor), (int)(h * factor));
             log.Info("change skin size");
             changeSkinSize(factor);
             log.Info("center to screen");
@@ -707,7 +706,7 @@ namespace miderel
             return false;
         }
 
-        public void BrowserCallbackDonwloadCenter(DownCentBrowserCallBackParams callbackValue)
+        public void BrowserCallbackDownloadCenter(DownCentBrowserCallBackParams callbackValue)
         {
             string script = string.Format("{0}.{1}({2})", callbackValue.JsSetDownloader, callbackValue.CallbackType, JsonConvert.ToString(callbackValue.JsonStr, '\''));
             if (webBrowser != null)
@@ -740,7 +739,7 @@ namespace miderel
             webBrowser.DownloadHandler = new XzsmDownLoadFile(fileName);
         }
 
-        public void StartBroswerUrl(string url)
+        public void StartBrowserUrl(string url)
         {
             Invoke((MethodInvoker)delegate
             {
@@ -754,7 +753,7 @@ namespace miderel
                     }
                     else
                     {
-                        log.Info("StartBroswerUrl: unsupported url: " + url);
+                        log.Info("StartBrowserUrl: unsupported url: " + url);
                     }
                 }
                 catch

@@ -29,8 +29,7 @@ namespace miderel.downCenter
             {
                 _setDownloaders.TryGetValue(param.SetDownloadId, out existing);
             }
-            // isNowRunning() is true when the set has no current task
-            if (existing != null && !existing.isNowRunning())
+            if (existing != null && !existing.IsIdle())
             {
                 return false;
             }

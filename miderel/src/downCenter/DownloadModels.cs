@@ -41,7 +41,7 @@ namespace miderel.downCenter
 
         public long ReceivedSize { get; set; }
 
-        public long PreRecivedSize { get; set; }
+        public long PreReceivedSize { get; set; }
 
         public double PreTimeSpan { get; set; }
     }

@@ -18,7 +18,7 @@ namespace miderel.downCenter
     public class SetDownloader
     {
         private static readonly ILog log = log4net.LogManager.GetLogger(typeof(SetDownloader));
-        private MainForm _initMainForm;
+        private MainForm _mainForm;
         /// <summary>
         /// Static, so every SetDownloader instance shares this one lock; work in one set waits on
         /// work in any other set.
@@ -32,7 +32,7 @@ namespace miderel.downCenter
         private string _downloaderId = "";
 
         // 下载任务: 包括队列中，已经失败的和下载中的
-        private Dictionary<string, SingleDownloadTask> _allDownloadTaskes = new Dictionary<string, SingleDownloadTask>();
+        private Dictionary<string, SingleDownloadTask> _allDownloadTasks = new Dictionary<string, SingleDownloadTask>();
 
         private string _storagePath = "";
 
@@ -40,7 +40,7 @@ namespace miderel.downCenter
 
         public SetDownloader(MainForm mainForm, List<DownloadParam> downloadParams, string downloadId, bool isContinueDownload, string jsDownloader)
         {
-            _initMainForm = mainForm;
+            _mainForm = mainForm;
             _downloaderId = downloadId;
             _jsDownloader = jsDownloader;
 
@@ -93,11 +93,11 @@ namespace miderel.downCenter
 
                         // A duplicate TaskId keeps only the first task, so each id is counted once
                         // in TotalSize.
-                        if (task != null && !_allDownloadTaskes.ContainsKey(downloadParam.TaskId))
+                        if (task != null && !_allDownloadTasks.ContainsKey(downloadParam.TaskId))
                         {
                             // 任务压入队列
                             _taskQueue.Enqueue(task);
-                            _allDownloadTaskes.Add(downloadParam.TaskId, task);
+                            _allDownloadTasks.Add(downloadParam.TaskId, task);
                             _progressVal.TotalSize += task.TotalSize;
                         }
                     }
@@ -114,10 +114,10 @@ namespace miderel.downCenter
                         log.Error("初始化SingleDownloadTask报错，不加入队列", ex);
                     }
 
-                    if (task != null && !_allDownloadTaskes.ContainsKey(downloadParam.TaskId))
+                    if (task != null && !_allDownloadTasks.ContainsKey(downloadParam.TaskId))
                     {
                         _taskQueue.Enqueue(task);
-                        _allDownloadTaskes.Add(downloadParam.TaskId, task);
+                        _allDownloadTasks.Add(downloadParam.TaskId, task);
                         _progressVal.TotalSize += task.TotalSize;
                     }
                 }
@@ -148,18 +148,18 @@ namespace miderel.downCenter
                     _currentTask = null;
 
                     // 返回结果
-                    DownCentBrowserCallBackParams paramsProgress = new DownCentBrowserCallBackParams();
-                    paramsProgress.CallbackType = "success";
+                    DownCentBrowserCallBackParams paramsComplete = new DownCentBrowserCallBackParams();
+                    paramsComplete.CallbackType = "success";
 
                     Result<String> resultComplete = new Result<string>();
                     resultComplete.Code = "0";
                     resultComplete.Message = _downloaderId;
                     resultComplete.ReturnValue = "complete";
 
-                    paramsProgress.JsonStr = JsonConvert.SerializeObject(resultComplete);
-                    paramsProgress.JsSetDownloader = _jsDownloader;
+                    paramsComplete.JsonStr = JsonConvert.SerializeObject(resultComplete);
+                    paramsComplete.JsSetDownloader = _jsDownloader;
 
-                    _initMainForm.BrowserCallbackDonwloadCenter(paramsProgress);
+                    _mainForm.BrowserCallbackDownloadCenter(paramsComplete);
                 }
             }
         }
@@ -183,17 +183,14 @@ namespace miderel.downCenter
         }
 
         /// <summary>
-        /// This returns true when no task is current, which is the opposite of what the name
-        /// suggests; callers depend on that meaning.
+        /// True when no task is current.
         /// </summary>
-        public bool isNowRunning()
+        public bool IsIdle()
         {
-            bool result = false;
             lock (_taskLock)
             {
-                result = _currentTask == null;
+                return _currentTask == null;
             }
-            return result;
         }
 
         /// <summary>
@@ -216,18 +213,18 @@ namespace miderel.downCenter
                     // 移除setDownloader
                     DownloadCenter.GetInstance().RemoveSetDownloader(_downloaderId);
 
-                    DownCentBrowserCallBackParams paramsProgress = new DownCentBrowserCallBackParams();
+                    DownCentBrowserCallBackParams paramsError = new DownCentBrowserCallBackParams();
 
-                    Result<String> resultComplete = new Result<string>();
-                    resultComplete.Code = code;
-                    resultComplete.Message = message;
-                    resultComplete.ReturnValue = _downloaderId;
+                    Result<String> resultError = new Result<string>();
+                    resultError.Code = code;
+                    resultError.Message = message;
+                    resultError.ReturnValue = _downloaderId;
 
-                    paramsProgress.JsonStr = JsonConvert.SerializeObject(resultComplete);
-                    paramsProgress.JsSetDownloader = _jsDownloader;
-                    paramsProgress.CallbackType = "fail";
+                    paramsError.JsonStr = JsonConvert.SerializeObject(resultError);
+                    paramsError.JsSetDownloader = _jsDownloader;
+                    paramsError.CallbackType = "fail";
 
-                    _initMainForm.BrowserCallbackDonwloadCenter(paramsProgress);
+                    _mainForm.BrowserCallbackDownloadCenter(paramsError);
                 }
             }
             catch (Exception ex)
@@ -261,7 +258,7 @@ namespace miderel.downCenter
                     // state is reset so the next file's first progress event starts the timing
                     // again.
                     _progressVal.ReceivedSize += _currentTask.TotalSize;
-                    _progressVal.PreRecivedSize = 0;
+                    _progressVal.PreReceivedSize = 0;
                     _progressVal.PreTimeSpan = 0;
 
                     _currentTask = _taskQueue.Dequeue();
@@ -274,18 +271,18 @@ namespace miderel.downCenter
                     // 移除setDownloader
                     DownloadCenter.GetInstance().RemoveSetDownloader(_downloaderId);
 
-                    DownCentBrowserCallBackParams paramsProgress = new DownCentBrowserCallBackParams();
-                    paramsProgress.CallbackType = "success";
+                    DownCentBrowserCallBackParams paramsComplete = new DownCentBrowserCallBackParams();
+                    paramsComplete.CallbackType = "success";
 
                     Result<String> resultComplete = new Result<string>();
                     resultComplete.Code = "0";
                     resultComplete.Message = _downloaderId;
                     resultComplete.ReturnValue = "complete";
 
-                    paramsProgress.JsonStr = JsonConvert.SerializeObject(resultComplete);
-                    paramsProgress.JsSetDownloader = _jsDownloader;
+                    paramsComplete.JsonStr = JsonConvert.SerializeObject(resultComplete);
+                    paramsComplete.JsSetDownloader = _jsDownloader;
                     
-                    _initMainForm.BrowserCallbackDonwloadCenter(paramsProgress);
+                    _mainForm.BrowserCallbackDownloadCenter(paramsComplete);
                 }
             }
 
@@ -321,7 +318,7 @@ namespace miderel.downCenter
                 else
                 {
                     double interval = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds - _progressVal.PreTimeSpan;
-                    long receivedIndeed = receivedBytes - _progressVal.PreRecivedSize;
+                    long receivedIndeed = receivedBytes - _progressVal.PreReceivedSize;
                     // Speed is in KB/s. For example, 512000 bytes in 500 ms gives
                     // 512000*1000/(1024*500) = 1000.
                     val.DownloadSpeed = (Math.Round((double)(receivedIndeed * 1000) / (1024 * interval), 2)).ToString();
@@ -340,10 +337,10 @@ namespace miderel.downCenter
                 paramsProgress.JsonStr = JsonConvert.SerializeObject(resultProgress);
                 paramsProgress.JsSetDownloader = _jsDownloader;
 
-                _initMainForm.BrowserCallbackDonwloadCenter(paramsProgress);
+                _mainForm.BrowserCallbackDownloadCenter(paramsProgress);
                 // Saved after the callback so the next event measures only the bytes received
                 // since this one.
-                _progressVal.PreRecivedSize = receivedBytes;
+                _progressVal.PreReceivedSize = receivedBytes;
             }
             catch (Exception e)
             {

@@ -58,7 +58,7 @@ namespace miderel.downCenter
                 Directory.CreateDirectory(tempDirectory);
             }
 
-            // 保利威视specail-deal
+            // 保利威视special-deal
             if (_downloadParam.FileType == POLYV_VIDEO)
             {
 
@@ -82,7 +82,7 @@ namespace miderel.downCenter
                 TotalSize = _polyvDownloader.GetVideoSize();
                 log.Info("SingleDownloadTask::SingleDownloadTask ::> 单个下载任务初始化时获取到保利威视的文件大小TotalSize:" + TotalSize);
 
-                NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(networkchanged);
+                NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(OnNetworkChanged);
 
 
                 // Returns early, so video tasks never subscribe to FileDownloader events or run
@@ -244,7 +244,7 @@ namespace miderel.downCenter
             _setDownloader.DownloadComplete(this);
         }
 
-        public void networkchanged(object sender, NetworkAvailabilityEventArgs e)
+        public void OnNetworkChanged(object sender, NetworkAvailabilityEventArgs e)
         {
         }
 
