@@ -7,7 +7,7 @@ using Xunit;
 
 namespace miderel.Tests
 {
-    public class SystemJobsTests
+    public class SystemTests
     {
         [Fact]
         public void TestMarkerFileSwitchesTheHost()
@@ -61,7 +61,7 @@ namespace miderel.Tests
             {
                 // A stand-in library loaded by an earlier call in this process would hide a missing dllmap: run alone.
                 ProcessStartInfo start = new ProcessStartInfo("mono", "xunit.console.exe miderel.Tests.dll -noshadow -method "
-                    + typeof(SystemJobsTests).FullName + "." + nameof(SystemTimeIsTheFirstWin32CallOfAFreshProcess))
+                    + typeof(SystemTests).FullName + "." + nameof(SystemTimeIsTheFirstWin32CallOfAFreshProcess))
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace miderel.Tests
 {
-    public class FileJobsTests
+    public class FileTests
     {
         private static void Write(string relative, string text)
         {
